@@ -47,14 +47,14 @@ public sealed class AgentState
     public int PrintedOkToday { get; private set; }
     public int FailedToday { get; private set; }
     public int ConsecutiveErrors { get; private set; }
-    public int? LastJobId { get; private set; }
-    public int? LastOrderId { get; private set; }
-    public int? LastPatternId { get; private set; }
+    public long? LastJobId { get; private set; }
+    public long? LastOrderId { get; private set; }
+    public long? LastPatternId { get; private set; }
     public string? LastPrinterTarget { get; private set; }
     public string? LastJobStatus { get; private set; }
     public DateTime? LastJobClaimedAtUtc { get; private set; }
     public DateTime? LastJobPrintedAtUtc { get; private set; }
-    public int? LastSuccessfulJobId { get; private set; }
+    public long? LastSuccessfulJobId { get; private set; }
     public DateTime? LastSuccessfulJobUtc { get; private set; }
 
     public void RecordPoll()
@@ -244,14 +244,14 @@ public sealed class AgentStateSnapshot
     public int PrintedOkToday { get; init; }
     public int FailedToday { get; init; }
     public int ConsecutiveErrors { get; init; }
-    public int? LastJobId { get; init; }
-    public int? LastOrderId { get; init; }
-    public int? LastPatternId { get; init; }
+    public long? LastJobId { get; init; }
+    public long? LastOrderId { get; init; }
+    public long? LastPatternId { get; init; }
     public string? LastPrinterTarget { get; init; }
     public string? LastJobStatus { get; init; }
     public DateTime? LastJobClaimedAtUtc { get; init; }
     public DateTime? LastJobPrintedAtUtc { get; init; }
-    public int? LastSuccessfulJobId { get; init; }
+    public long? LastSuccessfulJobId { get; init; }
     public DateTime? LastSuccessfulJobUtc { get; init; }
     public string[] RecentEvents { get; init; } = Array.Empty<string>();
 }

@@ -5,13 +5,6 @@ using EldeZa.PrintAgent;
 
 namespace PrintAgentWin;
 
-public interface ILogger
-{
-    void Info(string message, params object[] args);
-    void Warn(string message, params object[] args);
-    void Error(string message, params object[] args);
-}
-
 /// <summary>
 /// Writes log lines to a size-rotated daily file in the log directory; when not headless,
 /// also echoes them to the console.

@@ -1,7 +1,5 @@
 using System.Runtime.Versioning;
 using EldeZa.PrintAgent;
-using EldeZa.PrintAgent.Worker;
-using EldeZa.PrintAgent.Logging;
 using PrintAgentWin.Commands;
 
 namespace PrintAgentWin;

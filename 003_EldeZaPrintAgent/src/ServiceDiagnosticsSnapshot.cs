@@ -13,7 +13,7 @@ public sealed class ServiceDiagnosticsSnapshot
     public string Status { get; set; } = "";
 
     public DateTime? LastPollUtc { get; set; }
-    public int? LastSuccessfulJobId { get; set; }
+    public long? LastSuccessfulJobId { get; set; }
     public DateTime? LastSuccessfulJobUtc { get; set; }
     public string? LastError { get; set; }
 

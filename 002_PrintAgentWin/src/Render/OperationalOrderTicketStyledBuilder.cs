@@ -374,7 +374,7 @@ public static class OperationalOrderTicketStyledBuilder
         if (string.IsNullOrWhiteSpace(meta.OrderNote))
             return;
 
-        lines.Add(OperationalStyledLine.Separator(heavy: true));
+        lines.Add(OperationalStyledLine.Separator(thick: true));
         lines.Add(OperationalStyledLine.Text(
             loc["Label.OrderNote"] + ":",
             OperationalStyledAlign.Left,
