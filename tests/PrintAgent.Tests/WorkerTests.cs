@@ -133,6 +133,41 @@ public class WorkerTests
         Assert.Equal(AgentRunState.Idle, state.GetSnapshot().State);
     }
 
+    private sealed class Lifetime : Microsoft.Extensions.Hosting.IHostApplicationLifetime
+    {
+        public bool Stopped { get; private set; }
+        public CancellationToken ApplicationStarted => CancellationToken.None;
+        public CancellationToken ApplicationStopping => CancellationToken.None;
+        public CancellationToken ApplicationStopped => CancellationToken.None;
+        public void StopApplication() => Stopped = true;
+    }
+
+    [Fact]
+    public async Task HostedService_AWorkerFailureSetsExitCode1AndStopsTheHost()
+    {
+        var config = new AgentConfig { LogDir = _dir };
+        var mode = new AgentRunMode(headless: true);
+        var paths = new AgentWritablePaths(_dir);
+        var log = new Logger(config, paths, mode);
+        var state = new AgentState("");
+        // No printer service: the worker fails at its first step, the printer environment log.
+        var worker = new Worker(config, log, state, new ConsoleStatus(config, mode), new ConsoleDashboard(state, mode), new ApiClient(config), null!, paths);
+        var lifetime = new Lifetime();
+        var service = new WorkerHostedService(worker, log, lifetime);
+        try
+        {
+            await service.StartAsync(CancellationToken.None);
+            await service.ExecuteTask!;
+            Assert.Equal(1, Environment.ExitCode);
+            Assert.True(lifetime.Stopped);
+            Assert.Contains("[ERROR] Worker failed: System.NullReferenceException", File.ReadAllText(Directory.GetFiles(_dir, "printagent_*.log").Single()));
+        }
+        finally
+        {
+            Environment.ExitCode = 0;
+        }
+    }
+
     [Fact]
     public async Task UnsafeEndpoint_GetsNoRequestAndBacksOff()
     {
