@@ -6,7 +6,7 @@ set -e
 root="${1:?usage: setup-printers.sh CAPTURE_FOLDER}"
 here="$(cd "$(dirname "$0")" && pwd)"
 install -m 0700 "$here/capture-backend" /usr/lib/cups/backend/capture
-if ! pgrep -x cupsd > /dev/null; then
+if ! lpstat -r 2>/dev/null | grep -q "is running"; then
     cupsd
 fi
 for _ in $(seq 1 50); do
