@@ -145,7 +145,7 @@ public sealed class Worker
             {
                 await _api.MarkDoneAsync(job.Id, ct).ConfigureAwait(false);
             }
-            catch (Exception ex) when (ex is not OperationCanceledException)
+            catch (Exception ex) when (!ct.IsCancellationRequested)
             {
                 _log.Warn("Job #{0} printed but could not be reported done: {1}", job.Id, ex.Message);
             }
@@ -162,7 +162,7 @@ public sealed class Worker
         {
             await _api.MarkFailedAsync(job.Id, error, ct).ConfigureAwait(false);
         }
-        catch (Exception ex) when (ex is not OperationCanceledException)
+        catch (Exception ex) when (!ct.IsCancellationRequested)
         {
             _log.Warn("Job #{0} could not be reported failed: {1}", job.Id, ex.Message);
         }
