@@ -178,15 +178,15 @@ public sealed class Worker
     private string? PrintJob(PrintJobDto job)
     {
         var resolution = _printers.ResolvePrinter(job.Target);
-        var printer = resolution.ResolvedPrinter;
+        var printer = resolution.ResolvedPrinter ?? "";
         if (string.IsNullOrWhiteSpace(printer))
             return $"No printer resolved for target '{job.Target}': {string.Join(" ", resolution.Notes)}";
 
-        _log.Info("Job #{0} target '{1}' -> printer '{2}' ({3})", job.Id, job.Target, printer!, resolution.Decision);
+        _log.Info("Job #{0} target '{1}' -> printer '{2}' ({3})", job.Id, job.Target, printer, resolution.Decision);
         var preview = PreviewBase(job);
 
         if ((job.ContentType ?? "").Trim().StartsWith("text/plain", StringComparison.OrdinalIgnoreCase))
-            return PrintText(job.Payload ?? "", printer!, preview);
+            return PrintText(job.Payload ?? "", printer, preview);
 
         string? type;
         try
@@ -206,7 +206,7 @@ public sealed class Worker
         if (type == "text")
         {
             var text = JsonSerializer.Deserialize<TextPayload>(job.Payload!, JsonOptions);
-            return PrintText(TextRenderer.Render(text), printer!, preview);
+            return PrintText(TextRenderer.Render(text), printer, preview);
         }
 
         if (type != "receipt")
@@ -219,9 +219,9 @@ public sealed class Worker
             var ticket = JsonSerializer.Deserialize<OperationalOrderTicketPayload>(job.Payload!, JsonOptions)
                 ?? new OperationalOrderTicketPayload();
             if (textMode)
-                return PrintText(OperationalOrderTicketTextRenderer.Render(ticket, width), printer!, preview);
+                return PrintText(OperationalOrderTicketTextRenderer.Render(ticket, width), printer, preview);
 
-            return _printers.PrintOperationalTicketStyled(ticket, printer!, _log, preview == null ? null : preview + ".styled-preview.png")
+            return _printers.PrintOperationalTicketStyled(ticket, printer, _log, preview == null ? null : preview + ".styled-preview.png")
                 ? null
                 : $"Printing the operational ticket on '{printer}' failed.";
         }
@@ -232,14 +232,14 @@ public sealed class Worker
             if (string.IsNullOrWhiteSpace(receipt.TemplateHtml))
                 return "Billing receipt has no template_html.";
             WritePreview(preview, ".billing.html", receipt.TemplateHtml);
-            BillingHtmlReceiptPrinter.Print(receipt.TemplateHtml, printer!, _log);
+            BillingHtmlReceiptPrinter.Print(receipt.TemplateHtml, printer, _log);
             return null;
         }
 
         if (textMode)
-            return PrintText(new ReceiptRenderer(width).Render(receipt), printer!, preview);
+            return PrintText(new ReceiptRenderer(width).Render(receipt), printer, preview);
 
-        return _printers.PrintReceiptStyled(receipt, printer!, _log, preview == null ? null : preview + ".styled-preview.png")
+        return _printers.PrintReceiptStyled(receipt, printer, _log, preview == null ? null : preview + ".styled-preview.png")
             ? null
             : $"Printing the receipt on '{printer}' failed.";
     }
