@@ -265,7 +265,8 @@ public sealed class AgentConfigDocument
 
         JsonObject merged;
         // For the nested layout the Agent object currently on disk is the merge base, so its
-        // unknown keys survive. Otherwise the agent node captured at Load is used.
+        // unknown keys survive. Otherwise the agent node captured at Load is used; for a legacy
+        // root only its known agent fields, since its other keys stay at the root.
         if (SchemaKind == ConfigSchemaKind.NestedAgent && currentRoot["Agent"] is JsonObject existingAgent)
         {
             merged = MergeKnownValues((JsonObject)existingAgent.DeepClone()!, Settings);
@@ -273,6 +274,9 @@ public sealed class AgentConfigDocument
         else
         {
             merged = MergeKnownValues((JsonObject)_originalAgentNode.DeepClone()!, Settings);
+            if (SchemaKind == ConfigSchemaKind.LegacyFlat)
+                foreach (var key in merged.Select(pair => pair.Key).Except(KnownAgentFields).ToList())
+                    merged.Remove(key);
         }
 
         // A legacy flat file keeps its agent fields at the root. They are removed there and
@@ -389,7 +393,7 @@ public sealed class AgentConfigDocument
 
     /// <summary>
     /// Only a JSON object is read, and anything else yields an empty map. Entries whose trimmed key
-    /// or value is blank are dropped.
+    /// or value is blank, or whose value is not a string, are dropped.
     /// </summary>
     private static Dictionary<string, string> ReadPrinterMap(JsonNode? node)
     {
@@ -400,7 +404,7 @@ public sealed class AgentConfigDocument
         foreach (var pair in objectNode)
         {
             var key = (pair.Key ?? "").Trim();
-            var value = (pair.Value?.GetValue<string>() ?? "").Trim();
+            var value = (pair.Value is JsonValue text && text.TryGetValue<string>(out var name) ? name : "").Trim();
             if (!string.IsNullOrWhiteSpace(key) && !string.IsNullOrWhiteSpace(value))
                 result[key] = value;
         }

@@ -19,7 +19,7 @@ public static class PrinterEnvironmentDiagnostics
             printerNamesProvider: () => PrinterSettings.InstalledPrinters.Cast<object>().Select(x => x?.ToString() ?? ""),
             windowsDefaultProvider: () =>
             {
-                try { return new PrintDocument().PrinterSettings.PrinterName; }
+                try { using var document = new PrintDocument(); return document.PrinterSettings.PrinterName; }
                 catch { return null; }
             },
             identityProvider: () =>
@@ -77,7 +77,7 @@ public static class PrinterEnvironmentDiagnostics
         }
 
         var identity = "unknown";
-        try { identity = identityProvider()?.Name ?? "unknown"; }
+        try { using var current = identityProvider(); identity = current?.Name ?? "unknown"; }
         catch { /* keep unknown */ }
 
         string? windowsDefault = null;
