@@ -95,7 +95,7 @@ public sealed class PrinterService
             var lineHeight = fontSize + spacing;
             if (lineHeight < 10) lineHeight = 14;
 
-            var doc = new System.Drawing.Printing.PrintDocument();
+            using var doc = new System.Drawing.Printing.PrintDocument();
             doc.PrinterSettings.PrinterName = printerName;
             var lineIndex = 0;
 
@@ -123,7 +123,6 @@ public sealed class PrinterService
             };
 
             doc.Print();
-            doc.Dispose();
             return true;
         }
         catch (Exception ex)
@@ -143,7 +142,7 @@ public sealed class PrinterService
                 ExportStyledPreview(lines, previewPngPath, log);
             }
 
-            var doc = new System.Drawing.Printing.PrintDocument();
+            using var doc = new System.Drawing.Printing.PrintDocument();
             doc.PrinterSettings.PrinterName = printerName;
             var lineIndex = 0;
             var layoutLogged = false;
@@ -203,7 +202,7 @@ public sealed class PrinterService
                 {
                     var line = lines[lineIndex];
                     var lineHeight = MeasureLineHeight(e.Graphics, line, pageBounds.Width);
-                    if (y + lineHeight > pageBounds.Bottom)
+                    if (y + lineHeight > pageBounds.Bottom && y > pageBounds.Top)
                     {
                         break;
                     }
@@ -216,7 +215,6 @@ public sealed class PrinterService
             };
 
             doc.Print();
-            doc.Dispose();
             return true;
         }
         catch (Exception ex)

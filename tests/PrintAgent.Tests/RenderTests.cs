@@ -1,5 +1,7 @@
+using System.Drawing;
 using System.Text.Json;
 using EldeZa.PrintAgent;
+using PrintAgentWin;
 using PrintAgentWin.Render;
 using Xunit;
 
@@ -38,8 +40,10 @@ public class RenderTests
     public void ReceiptRenderer_SectionsQuantitiesAndTotals()
     {
         var payload = JsonSerializer.Deserialize<ReceiptPayload>("""
-            {"items":[{"name":"Drinks"},{"role":"section","name":"drinks"},{"name":"Water","qty":1},
-                      {"name":"Wine","qty":0,"qty_label":"0.25 litre"}],
+            {"meta":{"trigger":"Please reprint the bill now"},
+             "items":[{"name":"Drinks"},{"role":"section","name":"drinks"},{"name":"Water","qty":1},
+                      {"name":"Wine","qty":0,"qty_label":"0.25 litre"},
+                      {"name":"Pizza Margherita","qty":1,"detail":"no olives, no onions"}],
              "totals":[{"label":"A very long total label","value":"1234567890","emphasis":true}]}
             """)!;
         var lines = Lines(new ReceiptRenderer(24).Render(payload));
@@ -49,6 +53,7 @@ public class RenderTests
         Assert.Contains("     1 x Water", lines);
         Assert.Contains("0.25 l x Wine", lines);
         Assert.Contains("A very long to1234567890", lines);
+        Assert.Contains("         Margherita", lines);
         Assert.All(lines, l => Assert.True(l.Length <= 24, l));
         Assert.Equal(new string('-', 24), lines.Last());
 
@@ -60,9 +65,10 @@ public class RenderTests
     public void TicketTextRenderer_AdditionalOrderAndChangeLayouts()
     {
         var additional = Lines(OperationalOrderTicketTextRenderer.Render(Ticket("""
-            {"language":"en","enqueue_reason":"additional_items","meta":{"table":"7","order_round":2,"order_no":"5"},
-             "operational_items":[{"quantity":1.5,"name":"Soup"},{"quantity":3,"name":" "}]}
+            {"language":"en","enqueue_reason":"additional_items","meta":{"table":"7","order_round":2,"order_no":"5","order_note":"Guest has nut allergies please"},
+             "operational_items":[{"quantity":1.5,"name":"Soup","note":"Guest has nut allergies please"},{"quantity":3,"name":" "}]}
             """), 10));
+        Assert.All(additional.Take(additional.Count - 1), l => Assert.True(l.Length <= 24, l));
         Assert.Equal(new string('=', 24), additional[0]);
         Assert.Equal("ADDITIONAL ORDER", additional[1].Trim());
         Assert.Equal("TABLE 7", additional[3].Trim());
@@ -97,6 +103,28 @@ public class RenderTests
         var label = withNote.FindIndex(l => l.LeftText == "BESTELLHINWEIS:");
         Assert.True(withNote[label - 1].ThickSeparator);
         Assert.Equal("! Allergy", withNote[label + 1].LeftText);
+    }
+
+    [Fact]
+    public void StyledEngine_StrikesKeyValuesAndEndsOnALineTallerThanAPage()
+    {
+        var dir = Repo.TempDir();
+        var config = new AgentConfig();
+        var mode = new AgentRunMode(headless: true);
+        var log = new Logger(config, new AgentWritablePaths(dir), mode);
+
+        var png = Path.Combine(dir, "struck.png");
+        OperationalStyledPrintEngine.ExportPreview(
+            new[] { OperationalStyledLine.KeyValue("Cola", "2.50", FontStyle.Regular, 9f, strikethrough: true) }, config.Render, png, log);
+        using (var preview = new Bitmap(png))
+            Assert.Contains(Enumerable.Range(0, preview.Height), y => preview.GetPixel(preview.Width / 2, y).GetBrightness() < 0.5f);
+
+        var tall = OperationalStyledLine.Text(string.Join(" ", Enumerable.Repeat("allergy", 1500)), OperationalStyledAlign.Left, FontStyle.Regular, 9f);
+        var before = Queues.Count("Kitchen");
+        var print = Task.Run(() => OperationalStyledPrintEngine.Print(new[] { tall }, config.Render, "Kitchen", log));
+        Assert.True(print.Wait(60000), "printing a line taller than a page did not end");
+        Assert.True(print.Result);
+        Queues.WaitForJobs("Kitchen", before + 1);
     }
 
     [Fact]

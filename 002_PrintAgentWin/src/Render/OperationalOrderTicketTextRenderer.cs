@@ -284,7 +284,7 @@ public static class OperationalOrderTicketTextRenderer
             return;
         sb.AppendLine(Template.Separator(width));
         sb.AppendLine(loc["Label.OrderNote"] + ":");
-        foreach (var wl in OperationalTicketFormatters.WrapLines(meta.OrderNote, width))
+        foreach (var wl in OperationalTicketFormatters.WrapLines(meta.OrderNote, width - 2))
             sb.AppendLine("! " + wl);
     }
 

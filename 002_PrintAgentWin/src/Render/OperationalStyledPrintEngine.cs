@@ -83,9 +83,9 @@ public static class OperationalStyledPrintEngine
                     var line = lines[lineIndex];
                     var lineHeight = MeasureLineHeight(e.Graphics!, line, contentRect.Width, renderConfig);
                     // A line that does not fit moves to the next page, and lines are never split.
-                    // A single line taller than the whole content area never fits, so every page
-                    // comes out empty and printing does not end.
-                    if (y + lineHeight > contentRect.Bottom)
+                    // A single line taller than the whole content area is drawn alone at the top
+                    // of a page and cut off there, so printing still ends.
+                    if (y + lineHeight > contentRect.Bottom && y > contentRect.Top)
                         break;
 
                     DrawLine(e.Graphics!, line, contentRect, renderConfig, ref y);
@@ -274,12 +274,16 @@ public static class OperationalStyledPrintEngine
                 using var rightFormat = new StringFormat(format) { Alignment = StringAlignment.Far };
                 g.DrawString(line.LeftText, font, Brushes.Black, leftRect, leftFormat);
                 g.DrawString(line.RightText, font, Brushes.Black, rightRect, rightFormat);
+                if (line.Strikethrough)
+                    DrawStrikeThrough(g, textRect.Left, textRect.Top, textRect.Width, textRect.Height);
                 y += lineHeight;
             }
             else
             {
                 using var keyFormat = new StringFormat(format) { Alignment = StringAlignment.Near };
                 g.DrawString(line.LeftText, font, Brushes.Black, textRect, keyFormat);
+                if (line.Strikethrough)
+                    DrawStrikeThrough(g, textRect.Left, textRect.Top, textRect.Width, layout.KeyLineHeight);
                 y += layout.KeyLineHeight;
                 // In the two-line form the value sits on the next line, indented 12 units, which
                 // is the same indent used in ResolveKeyValueLayout.
@@ -295,6 +299,8 @@ public static class OperationalStyledPrintEngine
                     LineAlignment = StringAlignment.Near,
                 };
                 g.DrawString(line.RightText, font, Brushes.Black, valueRect, valueFormat);
+                if (line.Strikethrough)
+                    DrawStrikeThrough(g, valueRect.Left, valueRect.Top, valueRect.Width, layout.ValueHeight);
                 y += layout.ValueHeight;
             }
             return;

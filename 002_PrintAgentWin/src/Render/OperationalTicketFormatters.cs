@@ -197,20 +197,20 @@ public static class OperationalTicketFormatters
 
     public static void AppendItemSnapshotText(StringBuilder sb, OperationalTicketItemSnapshot item, OperationalTicketLocalizer loc, int width, string linePrefix, string optionPrefix)
     {
-        foreach (var wrapped in WrapLines(FormatItemQuantityName(item.Quantity, item.Name), width))
+        foreach (var wrapped in WrapLines(FormatItemQuantityName(item.Quantity, item.Name), width - linePrefix.Length))
             sb.AppendLine($"{linePrefix}{wrapped}");
 
         // Options and notes are indented with the option prefix; notes additionally get "> " to
         // set them apart from options.
         foreach (var option in item.Options ?? new List<OperationalTicketOption>())
         {
-            foreach (var wrapped in WrapLines(FormatOptionLine(option, loc), width))
+            foreach (var wrapped in WrapLines(FormatOptionLine(option, loc), width - optionPrefix.Length))
                 sb.AppendLine($"{optionPrefix}{wrapped}");
         }
 
         if (!string.IsNullOrWhiteSpace(item.Note))
         {
-            foreach (var wrapped in WrapLines(item.Note, width))
+            foreach (var wrapped in WrapLines(item.Note, width - optionPrefix.Length - 2))
                 sb.AppendLine($"{optionPrefix}> {wrapped}");
         }
     }

@@ -94,7 +94,7 @@ public sealed class ReceiptRenderer
         if (!string.IsNullOrWhiteSpace(meta?.Trigger))
         {
             sb.AppendLine(Template.Separator(_width));
-            foreach (var w in Template.Wrap(Clean(meta.Trigger.Trim()), _width))
+            foreach (var w in Template.Wrap(Clean(meta.Trigger.Trim()), _width - 2))
                 sb.AppendLine(w.Length > 0 ? "  " + w : "");
         }
 
@@ -160,9 +160,9 @@ public sealed class ReceiptRenderer
         var name = Clean((item.Name ?? "").Trim());
         var qty = item.Qty;
         var note = item.Note ?? "";
-        // Eight columns are reserved for the six-character right-aligned quantity plus " x ", so
-        // continuation lines are indented by eight spaces.
-        var bodyWidth = _width - 8;
+        // Nine columns are reserved for the six-character right-aligned quantity plus " x ", so
+        // continuation lines are indented by nine spaces.
+        var bodyWidth = _width - 9;
 
         var qtyLabel = !string.IsNullOrWhiteSpace(item.QtyLabel)
             ? item.QtyLabel.Trim()
@@ -175,7 +175,7 @@ public sealed class ReceiptRenderer
         var nameLines = Template.Wrap(name, bodyWidth);
         sb.AppendLine(qtyCol + " x " + (nameLines.Count > 0 ? nameLines[0] : ""));
         for (var i = 1; i < nameLines.Count; i++)
-            sb.AppendLine("        " + nameLines[i]);
+            sb.AppendLine("         " + nameLines[i]);
 
         if (!string.IsNullOrWhiteSpace(item.Detail))
         {
@@ -183,9 +183,9 @@ public sealed class ReceiptRenderer
             {
                 var detail = Clean(segment.Trim());
                 if (detail.Length == 0) continue;
-                // Detail text wraps at width minus 4 but never narrower than 8, so very small
-                // widths still make progress.
-                foreach (var dline in Template.Wrap(detail, Math.Max(8, _width - 4)))
+                // Detail text wraps at width minus its six-character prefix but never narrower
+                // than 8, so very small widths still make progress.
+                foreach (var dline in Template.Wrap(detail, Math.Max(8, _width - 6)))
                     sb.AppendLine("    · " + dline);
             }
         }
