@@ -119,12 +119,17 @@ public class RenderTests
         using (var preview = new Bitmap(png))
             Assert.Contains(Enumerable.Range(0, preview.Height), y => preview.GetPixel(preview.Width / 2, y).GetBrightness() < 0.5f);
 
-        var tall = OperationalStyledLine.Text(string.Join(" ", Enumerable.Repeat("allergy", 1500)), OperationalStyledAlign.Left, FontStyle.Regular, 9f);
+        var longText = string.Join(" ", Enumerable.Repeat("allergy", 1500));
+        var tall = OperationalStyledLine.Text(longText, OperationalStyledAlign.Left, FontStyle.Regular, 9f);
         var before = Queues.Count("Kitchen");
-        var print = Task.Run(() => OperationalStyledPrintEngine.Print(new[] { tall }, config.Render, "Kitchen", log));
+        var print = Task.Run(() => new[]
+        {
+            OperationalStyledPrintEngine.Print(new[] { tall }, config.Render, "Kitchen", log),
+            new PrinterService(config, log).PrintReceiptStyled(new ReceiptPayload { Meta = new ReceiptMeta { Notes = longText } }, "Kitchen", log),
+        });
         Assert.True(print.Wait(60000), "printing a line taller than a page did not end");
-        Assert.True(print.Result);
-        Queues.WaitForJobs("Kitchen", before + 1);
+        Assert.Equal(new[] { true, true }, print.Result);
+        Queues.WaitForJobs("Kitchen", before + 2);
     }
 
     [Fact]
