@@ -404,7 +404,7 @@ public sealed class AgentConfigDocument
         foreach (var pair in objectNode)
         {
             var key = (pair.Key ?? "").Trim();
-            var value = (pair.Value is JsonValue text && text.TryGetValue<string>(out var name) ? name : "").Trim();
+            var value = ReadString(objectNode, pair.Key, "").Trim();
             if (!string.IsNullOrWhiteSpace(key) && !string.IsNullOrWhiteSpace(value))
                 result[key] = value;
         }
