@@ -138,7 +138,7 @@ public class ConfigTests
     public void SettingsExample_StoresAndShowsTheLanguage()
     {
         var config = Path.Combine(_dir, "appsettings.json");
-        var exe = Path.Combine(Path.GetDirectoryName(Repo.Exe)!.Replace(Path.Combine("002_PrintAgentWin", "bin"), Path.Combine("examples", "SettingsExample", "bin")), "SettingsExample.exe");
+        var exe = Path.Combine(Path.GetDirectoryName(Repo.Exe)!.Replace(Path.Combine("PrintAgentWin", "bin"), Path.Combine("examples", "SettingsExample", "bin")), "SettingsExample.exe");
         var (exit, output, _) = Repo.Run("mono", $"\"{exe}\" \"{config}\" de");
         Assert.Equal(0, exit);
         Assert.Contains("  styled_receipt = Formatierter Beleg", output);

@@ -14,7 +14,7 @@ internal static class Repo
     public static readonly string Root = FindRoot();
 
     /// <summary>The program's own build (same configuration as the tests), as a user runs it with mono.</summary>
-    public static string Exe => Path("002_PrintAgentWin", "bin", new DirectoryInfo(AppContext.BaseDirectory.TrimEnd('/', '\\')).Parent!.Name, "net48", "PrintAgentWin.exe");
+    public static string Exe => Path("PrintAgentWin", "bin", new DirectoryInfo(AppContext.BaseDirectory.TrimEnd('/', '\\')).Parent!.Name, "net48", "PrintAgentWin.exe");
 
     public static string Path(params string[] parts) => System.IO.Path.Combine(new[] { Root }.Concat(parts).ToArray());
 
