@@ -6,7 +6,7 @@ using EldeZa.PrintAgent;
 namespace PrintAgentWin;
 
 /// <summary>
-/// Headless-first console rendering (WIN-GUI-001). No interactive prompts.
+/// Headless-first console rendering. No interactive prompts.
 /// </summary>
 public sealed class ConsoleStatus
 {
