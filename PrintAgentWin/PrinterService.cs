@@ -151,11 +151,11 @@ public sealed class PrinterService
             {
                 var paperWidth = StyledReceiptLayout.NormalizePaperWidthChars(_config.Render?.PaperWidthChars ?? 42);
                 var fontName = GetStyledFontName();
-                var baseSize = _config.Render?.FontSize > 0 ? _config.Render.FontSize : 9f;
+                var baseSize = _config.Render?.FontSize > 0 ? _config.Render.FontSize : StyledReceiptLayout.DefaultBodyFontSize;
                 var layoutMode = StyledReceiptLayout.ParseLayoutMode(_config.Render?.StyledLayoutMode);
                 var safeMarginPx = _config.Render != null
                     ? Math.Clamp(_config.Render.StyledSafeMarginPx, 0, 40)
-                    : 12;
+                    : StyledReceiptLayout.SafeHorizontalMargin;
                 var pageBottom = e.MarginBounds.Bottom > 20f ? e.MarginBounds.Bottom : e.PageBounds.Bottom - 20f;
                 var contentLayout = StyledReceiptLayout.ResolveContentBounds(
                     e.Graphics,
@@ -397,7 +397,7 @@ public sealed class PrinterService
             using var measureGraphics = System.Drawing.Graphics.FromImage(measureBitmap);
             var paperWidth = StyledReceiptLayout.NormalizePaperWidthChars(_config.Render?.PaperWidthChars ?? 42);
             var fontName = GetStyledFontName();
-            var baseSize = _config.Render?.FontSize > 0 ? _config.Render.FontSize : 9f;
+            var baseSize = _config.Render?.FontSize > 0 ? _config.Render.FontSize : StyledReceiptLayout.DefaultBodyFontSize;
             var contentWidth = StyledReceiptLayout.MeasureContentWidth(measureGraphics, fontName, baseSize, paperWidth);
             const float previewMargin = 20f;
             float contentHeight = 24;
@@ -482,7 +482,7 @@ public sealed class PrinterService
             };
         }
 
-        var valueWrapWidth = Math.Max(10, availableWidth - 12);
+        var valueWrapWidth = Math.Max(10, availableWidth - StyledReceiptLayout.KeyValueValueIndent);
         float valueHeight;
         if (WrapLongValues)
         {
@@ -553,8 +553,7 @@ public sealed class PrinterService
                     rect.Top,
                     rightColumnWidth,
                     rect.Height);
-                var gap = 6f;
-                var leftWidth = Math.Max(0, rightRect.Left - gap - rect.Left);
+                var leftWidth = Math.Max(0, rightRect.Left - StyledReceiptLayout.KeyValueColumnGap - rect.Left);
                 var leftRect = new System.Drawing.RectangleF(rect.Left, rect.Top, leftWidth, rect.Height);
                 using var leftFormat = new System.Drawing.StringFormat(format) { Alignment = System.Drawing.StringAlignment.Near };
                 using var rightFormat = new System.Drawing.StringFormat(format) { Alignment = System.Drawing.StringAlignment.Far };
@@ -568,9 +567,9 @@ public sealed class PrinterService
                 y += layout.KeyLineHeight;
 
                 var valueRect = new System.Drawing.RectangleF(
-                    rect.Left + 12,
+                    rect.Left + StyledReceiptLayout.KeyValueValueIndent,
                     y,
-                    Math.Max(10, rect.Width - 12),
+                    Math.Max(10, rect.Width - StyledReceiptLayout.KeyValueValueIndent),
                     layout.ValueHeight);
                 var valueFlags = layout.ValueWraps
                     ? (System.Drawing.StringFormatFlags)0

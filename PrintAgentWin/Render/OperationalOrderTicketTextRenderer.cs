@@ -22,7 +22,7 @@ public static class OperationalOrderTicketTextRenderer
         // with the same framed heading.
         AppendEventBanner(sb, loc, eventType, w);
 
-        if (eventType == "additional_order")
+        if (eventType == OperationalTicketEventTypes.AdditionalOrder)
         {
             AppendAdditionalOrder(sb, payload, meta, loc, w);
             // TrimEnd drops the trailing newline and any blank line left by the last item block,
@@ -30,7 +30,7 @@ public static class OperationalOrderTicketTextRenderer
             return sb.ToString().TrimEnd();
         }
 
-        if (eventType == "change")
+        if (eventType == OperationalTicketEventTypes.Change)
         {
             AppendChangeTicket(sb, payload, meta, loc, w);
             return sb.ToString().TrimEnd();
@@ -142,7 +142,7 @@ public static class OperationalOrderTicketTextRenderer
         // these case labels.
         switch (OperationalTicketChangeTypes.Normalize(change.ChangeType))
         {
-            case "add":
+            case OperationalTicketChangeTypes.Add:
                 sb.AppendLine(Template.Center(loc["Heading.Added"], width));
                 sb.AppendLine(Template.Center(loc["Message.PrepareAddition"], width));
                 if (change.After != null)
@@ -151,7 +151,7 @@ public static class OperationalOrderTicketTextRenderer
                     OperationalTicketFormatters.AppendItemSnapshotText(sb, change.After, loc, width, "+ ", "   ");
                 }
                 break;
-            case "remove":
+            case OperationalTicketChangeTypes.Remove:
                 sb.AppendLine(Template.Center(loc["Heading.Removed"], width));
                 sb.AppendLine(Template.Center(loc["Message.DoNotPrepare"], width));
                 if (change.Before != null)
@@ -160,9 +160,9 @@ public static class OperationalOrderTicketTextRenderer
                     OperationalTicketFormatters.AppendItemSnapshotText(sb, change.Before, loc, width, "- ", "   ");
                 }
                 break;
-            case "quantity_change":
-            case "options_change":
-            case "note_change":
+            case OperationalTicketChangeTypes.QuantityChange:
+            case OperationalTicketChangeTypes.OptionsChange:
+            case OperationalTicketChangeTypes.NoteChange:
                 if (change.Before != null)
                 {
                     sb.AppendLine(loc["Label.Before"] + ":");

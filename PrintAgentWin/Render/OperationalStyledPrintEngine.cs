@@ -124,7 +124,7 @@ public static class OperationalStyledPrintEngine
             using var measureBitmap = new Bitmap(1200, 50);
             using var measureGraphics = Graphics.FromImage(measureBitmap);
             var fontName = GetStyledFontName(renderConfig);
-            var fontSize = renderConfig.FontSize > 0 ? renderConfig.FontSize : 9f;
+            var fontSize = renderConfig.FontSize > 0 ? renderConfig.FontSize : StyledReceiptLayout.DefaultBodyFontSize;
             var chars = StyledReceiptLayout.NormalizePaperWidthChars(renderConfig.PaperWidthChars);
             var contentWidth = StyledReceiptLayout.MeasureContentWidth(measureGraphics, fontName, fontSize, chars);
             var horizontalPadding = 20;
@@ -169,7 +169,7 @@ public static class OperationalStyledPrintEngine
     {
         var chars = StyledReceiptLayout.NormalizePaperWidthChars(renderConfig.PaperWidthChars);
         var fontName = GetStyledFontName(renderConfig);
-        var fontSize = renderConfig.FontSize > 0 ? renderConfig.FontSize : 9f;
+        var fontSize = renderConfig.FontSize > 0 ? renderConfig.FontSize : StyledReceiptLayout.DefaultBodyFontSize;
         var layoutMode = StyledReceiptLayout.ParseLayoutMode(renderConfig.StyledLayoutMode);
         // The safe margin is clamped to 0..40 pixels, whatever the configuration holds.
         var safeMargin = System.Math.Clamp(renderConfig.StyledSafeMarginPx, 0, 40);
@@ -268,7 +268,7 @@ public static class OperationalStyledPrintEngine
                 var leftRect = new RectangleF(
                     textRect.Left,
                     textRect.Top,
-                    System.Math.Max(0, rightRect.Left - 6f - textRect.Left),
+                    System.Math.Max(0, rightRect.Left - StyledReceiptLayout.KeyValueColumnGap - textRect.Left),
                     textRect.Height);
                 using var leftFormat = new StringFormat(format) { Alignment = StringAlignment.Near };
                 using var rightFormat = new StringFormat(format) { Alignment = StringAlignment.Far };
@@ -288,9 +288,9 @@ public static class OperationalStyledPrintEngine
                 // In the two-line form the value sits on the next line, indented 12 units, which
                 // is the same indent used in ResolveKeyValueLayout.
                 var valueRect = new RectangleF(
-                    textRect.Left + 12,
+                    textRect.Left + StyledReceiptLayout.KeyValueValueIndent,
                     y,
-                    System.Math.Max(10f, textRect.Width - 12),
+                    System.Math.Max(10f, textRect.Width - StyledReceiptLayout.KeyValueValueIndent),
                     layout.ValueHeight);
                 using var valueFormat = new StringFormat(layout.ValueWraps ? StringFormatFlags.LineLimit : StringFormatFlags.NoWrap)
                 {
@@ -386,9 +386,8 @@ public static class OperationalStyledPrintEngine
             };
         }
 
-        var indent = 12f;
         // The value width never goes below 10, even when the indent leaves less room than that.
-        var valueWidth = System.Math.Max(10, availableWidth - indent);
+        var valueWidth = System.Math.Max(10, availableWidth - StyledReceiptLayout.KeyValueValueIndent);
         var valueHeightRaw = WrapLongValues(renderConfig)
             ? g.MeasureString(rightText, font, (int)System.Math.Ceiling(valueWidth)).Height
             : baseLineHeight;

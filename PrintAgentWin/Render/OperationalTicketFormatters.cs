@@ -24,10 +24,10 @@ public static class OperationalTicketFormatters
         var reason = (payload.EnqueueReason ?? "").Trim().ToLowerInvariant();
         // Substring checks run in this order, so a reason containing both "reprint" and "change"
         // is treated as a reprint.
-        if (reason.Contains("reprint", System.StringComparison.Ordinal)) return "reprint";
-        if (reason.Contains("additional", System.StringComparison.Ordinal)) return "additional_order";
-        if (reason.Contains("change", System.StringComparison.Ordinal)) return "change";
-        return "new";
+        if (reason.Contains("reprint", System.StringComparison.Ordinal)) return OperationalTicketEventTypes.Reprint;
+        if (reason.Contains("additional", System.StringComparison.Ordinal)) return OperationalTicketEventTypes.AdditionalOrder;
+        if (reason.Contains("change", System.StringComparison.Ordinal)) return OperationalTicketEventTypes.Change;
+        return OperationalTicketEventTypes.New;
     }
 
     public static string TrimDisplay(string value) => (value ?? "").Trim();

@@ -30,10 +30,10 @@ public sealed class OperationalTicketLocalizer
     /// </summary>
     public string EventBanner(string eventType) => eventType switch
     {
-        "additional_order" => this["Event.AdditionalOrder"],
-        "change" => this["Event.Change"],
-        "reprint" => this["Event.Reprint"],
-        "cancel" => this["Event.Cancel"],
+        OperationalTicketEventTypes.AdditionalOrder => this["Event.AdditionalOrder"],
+        OperationalTicketEventTypes.Change => this["Event.Change"],
+        OperationalTicketEventTypes.Reprint => this["Event.Reprint"],
+        OperationalTicketEventTypes.Cancel => this["Event.Cancel"],
         _ => this["Event.New"],
     };
 
