@@ -472,13 +472,12 @@ public sealed class PrinterService
         var rightW = g.MeasureString(rightText, font).Width;
         if (StyledReceiptLayout.KeyValueFitsSingleLine(leftW, rightW, availableWidth))
         {
-            var columnW = Math.Min(availableWidth, rightW + 2);
             return new KeyValueLayout
             {
                 TwoLine = false,
                 TotalHeight = baseLineHeight,
                 KeyLineHeight = baseLineHeight,
-                RightColumnWidth = columnW
+                RightColumnWidth = Math.Min(availableWidth, rightW + 2)
             };
         }
 
@@ -497,14 +496,13 @@ public sealed class PrinterService
             valueHeight = baseLineHeight;
         }
 
-        var twoLineHeight = baseLineHeight + valueHeight;
         return new KeyValueLayout
         {
             TwoLine = true,
             ValueWraps = WrapLongValues,
             KeyLineHeight = baseLineHeight,
             ValueHeight = valueHeight,
-            TotalHeight = twoLineHeight
+            TotalHeight = baseLineHeight + valueHeight
         };
     }
 

@@ -1,7 +1,6 @@
 using System.Diagnostics.CodeAnalysis;
 using System.Text.Json;
 using EldeZa.PrintAgent;
-using PrintAgentWin;
 using PrintAgentWin.Render;
 
 namespace PrintAgentWin.Commands;

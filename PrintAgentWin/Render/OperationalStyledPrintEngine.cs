@@ -388,16 +388,14 @@ public static class OperationalStyledPrintEngine
 
         // The value width never goes below 10, even when the indent leaves less room than that.
         var valueWidth = System.Math.Max(10, availableWidth - StyledReceiptLayout.KeyValueValueIndent);
-        var valueHeightRaw = WrapLongValues(renderConfig)
+        var valueHeight = WrapLongValues(renderConfig)
             ? g.MeasureString(rightText, font, (int)System.Math.Ceiling(valueWidth)).Height
             : baseLineHeight;
-        var valueHeight = valueHeightRaw;
-        var total = baseLineHeight + valueHeight;
         return new KeyValueLayout
         {
             TwoLine = true,
             ValueWraps = WrapLongValues(renderConfig),
-            TotalHeight = total,
+            TotalHeight = baseLineHeight + valueHeight,
             KeyLineHeight = baseLineHeight,
             ValueHeight = valueHeight,
         };

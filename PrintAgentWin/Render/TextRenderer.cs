@@ -1,5 +1,3 @@
-using PrintAgentWin.Render;
-
 namespace PrintAgentWin.Render;
 
 public static class TextRenderer
