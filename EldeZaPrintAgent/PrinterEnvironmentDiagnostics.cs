@@ -144,7 +144,7 @@ public static class PrinterEnvironmentDiagnostics
         {
             if (string.IsNullOrWhiteSpace(value)) return;
             var lowered = value.ToLowerInvariant();
-            if (needles.Any(z => lowered.Contains(z)))
+            if (needles.Any(needle => lowered.Contains(needle)))
                 hints.Add(role + " may be session-scoped ('" + value + "'). Service account visibility can differ from user session.");
         }
 

@@ -80,10 +80,10 @@ public static class PrinterRoutingResolver
         var mapHit = false;
         if (!string.IsNullOrWhiteSpace(routeKey))
         {
-            mapHit = printerMap.TryGetValue(routeKey, out var m);
+            mapHit = printerMap.TryGetValue(routeKey, out var mapValue);
             // A map entry with a blank value counts as a hit but then fails the visibility check
             // and falls through.
-            mapped = (m ?? "").Trim();
+            mapped = (mapValue ?? "").Trim();
             if (mapHit)
             {
                 var mappedVisible = TryVisible(mapped, isInstalledPrinter);

@@ -12,7 +12,7 @@ public static class OperationalOrderTicketTextRenderer
         payload ??= new OperationalOrderTicketPayload();
         // Non-positive widths fall back to 44, then the result is kept within 24..80 columns; for
         // example 0 gives 44, 10 gives 24 and 120 gives 80.
-        var w = Math.Clamp(paperWidthChars > 0 ? paperWidthChars : 44, 24, 80);
+        var width = Math.Clamp(paperWidthChars > 0 ? paperWidthChars : 44, 24, 80);
         var loc = OperationalTicketLocalizer.FromPayloadLanguage(payload.Language);
         var meta = payload.Meta ?? new OperationalTicketMeta();
         var eventType = OperationalTicketFormatters.ResolveEventType(payload);
@@ -20,11 +20,11 @@ public static class OperationalOrderTicketTextRenderer
 
         // The banner is written before the event type picks a layout, so every ticket kind starts
         // with the same framed heading.
-        AppendEventBanner(sb, loc, eventType, w);
+        AppendEventBanner(sb, loc, eventType, width);
 
         if (eventType == OperationalTicketEventTypes.AdditionalOrder)
         {
-            AppendAdditionalOrder(sb, payload, meta, loc, w);
+            AppendAdditionalOrder(sb, payload, meta, loc, width);
             // TrimEnd drops the trailing newline and any blank line left by the last item block,
             // so the printed text ends on its last content line.
             return sb.ToString().TrimEnd();
@@ -32,21 +32,21 @@ public static class OperationalOrderTicketTextRenderer
 
         if (eventType == OperationalTicketEventTypes.Change)
         {
-            AppendChangeTicket(sb, payload, meta, loc, w);
+            AppendChangeTicket(sb, payload, meta, loc, width);
             return sb.ToString().TrimEnd();
         }
 
         // Every event type other than "additional_order" and "change" takes the full layout,
         // including a new order and a reprint.
-        AppendNewLikeTicket(sb, payload, meta, loc, w);
+        AppendNewLikeTicket(sb, payload, meta, loc, width);
         return sb.ToString().TrimEnd();
     }
 
     private static void AppendEventBanner(StringBuilder sb, OperationalTicketLocalizer loc, string eventType, int width)
     {
         sb.AppendLine(new string('=', width));
-        foreach (var l in OperationalTicketFormatters.WrapLines(loc.EventBanner(eventType), width))
-            sb.AppendLine(Template.Center(l, width));
+        foreach (var line in OperationalTicketFormatters.WrapLines(loc.EventBanner(eventType), width))
+            sb.AppendLine(Template.Center(line, width));
         sb.AppendLine(new string('=', width));
     }
 
@@ -79,8 +79,8 @@ public static class OperationalOrderTicketTextRenderer
         // new items" notice.
         var tableDisp = meta.ResolveTableDisplay();
         if (tableDisp.Length > 0)
-            foreach (var l in OperationalTicketFormatters.WrapLines($"{loc["Label.Table"]} {tableDisp}", width))
-                sb.AppendLine(Template.Center(l, width));
+            foreach (var line in OperationalTicketFormatters.WrapLines($"{loc["Label.Table"]} {tableDisp}", width))
+                sb.AppendLine(Template.Center(line, width));
 
         sb.AppendLine(Template.Center(loc["Label.OnlyNewItems"], width));
 
@@ -201,16 +201,16 @@ public static class OperationalOrderTicketTextRenderer
         // A blank title adds nothing at all, including the blank spacer line that otherwise
         // follows it.
         if (title.Length == 0) return;
-        foreach (var l in OperationalTicketFormatters.WrapLines(title, width))
-            sb.AppendLine(Template.Center(l, width));
+        foreach (var line in OperationalTicketFormatters.WrapLines(title, width))
+            sb.AppendLine(Template.Center(line, width));
         sb.AppendLine();
     }
 
     private static void AppendOrderNumber(StringBuilder sb, OperationalTicketMeta meta, OperationalTicketLocalizer loc, int width)
     {
         if (string.IsNullOrWhiteSpace(meta.OrderNo)) return;
-        foreach (var l in OperationalTicketFormatters.WrapLines("#" + OperationalTicketFormatters.TrimDisplay(meta.OrderNo), width))
-            sb.AppendLine(Template.Center(l, width));
+        foreach (var line in OperationalTicketFormatters.WrapLines("#" + OperationalTicketFormatters.TrimDisplay(meta.OrderNo), width))
+            sb.AppendLine(Template.Center(line, width));
     }
 
     private static void AppendTiming(
@@ -284,8 +284,8 @@ public static class OperationalOrderTicketTextRenderer
             return;
         sb.AppendLine(Template.Separator(width));
         sb.AppendLine(loc["Label.OrderNote"] + ":");
-        foreach (var wl in OperationalTicketFormatters.WrapLines(meta.OrderNote, width - 2))
-            sb.AppendLine("! " + wl);
+        foreach (var wrapped in OperationalTicketFormatters.WrapLines(meta.OrderNote, width - 2))
+            sb.AppendLine("! " + wrapped);
     }
 
     private static void AppendSummary(
@@ -294,8 +294,8 @@ public static class OperationalOrderTicketTextRenderer
         OperationalTicketLocalizer loc,
         int width)
     {
-        var (totalQty, amount) = OperationalTicketFormatters.SummarizeItems(items);
-        var line = OperationalTicketFormatters.BuildSummaryLine(loc, totalQty, amount);
+        var (itemCount, totalQuantity) = OperationalTicketFormatters.SummarizeItems(items);
+        var line = OperationalTicketFormatters.BuildSummaryLine(loc, itemCount, totalQuantity);
         // An empty summary line suppresses the separator too, so no dangling rule is printed under
         // the items.
         if (string.IsNullOrEmpty(line)) return;
@@ -317,7 +317,7 @@ public static class OperationalOrderTicketTextRenderer
         sb.AppendLine(prefix.TrimEnd());
         // The wrap width is the width minus the two-space indent, but never below 10; at 24
         // columns the value wraps at 22.
-        foreach (var wl in OperationalTicketFormatters.WrapLines(value, Math.Max(10, width - 2)))
-            sb.AppendLine("  " + wl);
+        foreach (var wrapped in OperationalTicketFormatters.WrapLines(value, Math.Max(10, width - 2)))
+            sb.AppendLine("  " + wrapped);
     }
 }

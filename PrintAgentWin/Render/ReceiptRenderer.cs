@@ -94,8 +94,8 @@ public sealed class ReceiptRenderer
         if (!string.IsNullOrWhiteSpace(meta?.Trigger))
         {
             sb.AppendLine(Template.Separator(_width));
-            foreach (var w in Template.Wrap(Clean(meta.Trigger.Trim()), _width - 2))
-                sb.AppendLine(w.Length > 0 ? "  " + w : "");
+            foreach (var triggerLine in Template.Wrap(Clean(meta.Trigger.Trim()), _width - 2))
+                sb.AppendLine(triggerLine.Length > 0 ? "  " + triggerLine : "");
         }
 
         var footer = payload.Footer ?? new List<string>();
